@@ -982,15 +982,16 @@ namespace XenoniumBrowser
             {
                 BackColor = currentTheme == "Dark" ? darkBack : lightBack
             };
+            // isIncognito must be set before CreateStartPage, which picks the title from it, and
+            // before NavigateFromStartPage runs. That method reads isIncognito[tabPage] with the
+            // indexer and would throw KeyNotFoundException for a tab that is missing from the
+            // dictionary.
+            isIncognito[page] = incognito;
             tabControl.TabPages.Add(page);
             tabControl.SelectedTab = page;
             var startPage = CreateStartPage(page);
             page.Controls.Add(startPage);
             tabStartPages[page] = startPage;
-            // isIncognito must be set before NavigateFromStartPage runs. That method reads
-            // isIncognito[tabPage] with the indexer and would throw KeyNotFoundException for a tab
-            // that is missing from the dictionary.
-            isIncognito[page] = incognito;
 
             if (!string.IsNullOrEmpty(url))
             {
