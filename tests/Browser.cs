@@ -72,13 +72,20 @@ namespace XenoniumBrowser.Tests
         public static void Raise(Control control, string method, EventArgs args) =>
             Run(() => typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args }));
 
-        public void Type(TextBox box, string text)
+        public void Type(TextBox box, string text) => Run(() => Enter(box, text));
+
+        /// <summary>
+        /// Types into the URL bar and presses Enter; the bar is then emptied, so that it shows an
+        /// address again only when the navigation commits.
+        /// </summary>
+        public void Go(string text) => Run(() => { Enter(Field<TextBox>("urlBar"), text); Field<TextBox>("urlBar").Text = ""; });
+
+        private static void Enter(TextBox box, string text)
         {
-            Run(() => box.Text = text);
+            box.Text = text;
             Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Enter));
         }
 
-        public void Go(string text) => Type(Field<TextBox>("urlBar"), text);
         public void Click(string button) => Post(() => Field<Button>(button).PerformClick());
 
         public void Menu(params string[] path) => Post(() =>
@@ -113,12 +120,14 @@ namespace XenoniumBrowser.Tests
         public static string Answer(string button)
         {
             Form box = Dialog();
-            return Run(() =>
+            string answer = Run(() =>
             {
                 string texts = string.Join("\n", box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box)));
                 box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
                 return texts;
             });
+            Until(() => !Application.OpenForms.Cast<Form>().Contains(box), "the box to close");
+            return answer;
         }
 
         public void Dispose() => Run(() => Form.Close());
@@ -149,25 +158,42 @@ namespace XenoniumBrowser.Tests
             return $"HTTP/1.1 {status}\r\nContent-Type: text/html\r\n{headers}Content-Length: {Encoding.UTF8.GetByteCount(html)}\r\nConnection: close\r\n\r\n{html}";
         }
 
+        /// <summary>A loopback port that nothing listens on: a connection there is refused.</summary>
+        public static int ClosedPort()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            return port;
+        }
+
         public void Add(string target, string title, string body = "") => Routes[target] = request => Page(title, body);
 
         private async Task Serve()
         {
             while (true)
             {
-                using (TcpClient client = await listener.AcceptTcpClientAsync())
-                using (NetworkStream stream = client.GetStream())
-                {
-                    var request = new StringBuilder();
-                    var buffer = new byte[4096];
-                    while (!request.ToString().Contains("\r\n\r\n"))
-                        request.Append(Encoding.UTF8.GetString(buffer, 0, await stream.ReadAsync(buffer, 0, buffer.Length)));
-                    string target = request.ToString().Split(' ')[1];
-                    lock (Hits) Hits[target] = Hits.TryGetValue(target, out int hits) ? hits + 1 : 1;
-                    string answer = Routes.TryGetValue(target, out var route) ? route(request.ToString()) : Page("Missing", status: "404 Not Found");
-                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                    await stream.WriteAsync(bytes, 0, bytes.Length);
-                }
+                TcpClient client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(() => Answer(client));
+            }
+        }
+
+        private async Task Answer(TcpClient client)
+        {
+            using (client)
+            using (NetworkStream stream = client.GetStream())
+            {
+                var request = new StringBuilder();
+                var buffer = new byte[4096];
+                int read;
+                while (!request.ToString().Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    request.Append(Encoding.UTF8.GetString(buffer, 0, read));
+                string target = request.ToString().Split(' ')[1];
+                lock (Hits) Hits[target] = Hits.TryGetValue(target, out int hits) ? hits + 1 : 1;
+                string answer = Routes.TryGetValue(target, out var route) ? route(request.ToString()) : Page("Missing", status: "404 Not Found");
+                byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                await stream.WriteAsync(bytes, 0, bytes.Length);
             }
         }
 

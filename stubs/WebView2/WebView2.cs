@@ -1,5 +1,6 @@
 // Stand-in for the Edge WebView2 runtime's Windows Forms control, which Linux lacks: it shows a
 // page plainly, its text without markup above a list of its links, and runs no script.
+using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -10,7 +11,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private readonly TextBox text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
-        private readonly ListBox links = new ListBox { Dock = DockStyle.Bottom, Height = 150 };
+        private readonly ListBox links = new ListBox { Dock = DockStyle.Bottom, Height = 150, BackColor = SystemColors.Window };
 
         public WebView2()
         {
