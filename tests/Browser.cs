@@ -60,8 +60,16 @@ namespace XenoniumBrowser.Tests
             return control;
         }
 
-        public static T Run<T>(Func<T> func) => (T)ui.Invoke(func);
-        public static void Run(Action action) => ui.Invoke(action);
+        /// <summary>Runs on the UI thread; a window that stays busy, say behind an unexpected message box, fails the test.</summary>
+        public static T Run<T>(Func<T> func)
+        {
+            if (!ui.InvokeRequired) return func();
+            IAsyncResult call = ui.BeginInvoke(func);
+            if (!call.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(20))) throw new TimeoutException("The window stayed busy");
+            return (T)ui.EndInvoke(call);
+        }
+
+        public static void Run(Action action) => Run(() => { action(); return 0; });
         /// <summary>Queues a click that may open a modal box, without waiting for it.</summary>
         public static void Post(Action action) => ui.BeginInvoke(action);
 
@@ -106,6 +114,13 @@ namespace XenoniumBrowser.Tests
                 if (watch.Elapsed > TimeSpan.FromSeconds(20)) throw new TimeoutException("Waited in vain for " + what);
         }
 
+        /// <summary>Goes to an address and waits until the URL bar shows it.</summary>
+        public void Visit(string url)
+        {
+            Go(url);
+            UntilUrl(url);
+        }
+
         public void UntilUrl(string url) => Until(() => Field<TextBox>("urlBar").Text == url, "the URL bar to show " + url);
 
         /// <summary>Waits for the open dialog other than this window, and returns it.</summary>
@@ -130,7 +145,8 @@ namespace XenoniumBrowser.Tests
             return answer;
         }
 
-        public void Dispose() => Run(() => Form.Close());
+        /// <summary>Closes the window, and any box that a failed test left open.</summary>
+        public void Dispose() => Run(() => { foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close(); });
     }
 
     /// <summary>

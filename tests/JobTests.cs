@@ -48,8 +48,7 @@ namespace XenoniumBrowser.Tests
                 browser.Type(StartBox(browser), server.Url("/long"));
                 browser.UntilUrl(server.Url("/long"));
                 Assert.Equal("Example Domain ...", browser.Caption);
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/b"));
                 Assert.Equal("B", browser.Caption);
             }
         }
@@ -62,8 +61,7 @@ namespace XenoniumBrowser.Tests
                 File.WriteAllText(Path.Combine(browser.Folder, "pages", "outside.html"), "<title>Outside</title>");
                 browser.Go("xenonium://../outside");
                 browser.UntilUrl("xenonium://not_found");
-                browser.Go("xenonium://cant_reach");
-                browser.UntilUrl("xenonium://cant_reach");
+                browser.Visit("xenonium://cant_reach");
                 Assert.Equal("Site Can't Be R...", browser.Caption);
                 browser.Go("xenonium://nothing_here");
                 browser.UntilUrl("xenonium://not_found");
@@ -76,8 +74,7 @@ namespace XenoniumBrowser.Tests
             server.Add("http://example.test/", "Remote");
             using (var browser = new Browser())
             {
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/b"));
                 browser.Go("http://example.test/");
                 browser.UntilUrl("xenonium://not_secure");
 
@@ -88,8 +85,7 @@ namespace XenoniumBrowser.Tests
                 WebRequest.DefaultWebProxy = new WebProxy(server.Url("/"));
                 try
                 {
-                    browser.Go("http://example.test/");
-                    browser.UntilUrl("http://example.test/");
+                    browser.Visit("http://example.test/");
                 }
                 finally { WebRequest.DefaultWebProxy = direct; }
                 Assert.Equal("Remote", browser.Caption);
@@ -117,10 +113,8 @@ namespace XenoniumBrowser.Tests
         {
             using (var browser = new Browser())
             {
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/a"));
+                browser.Visit(server.Url("/b"));
                 browser.Click("btnBack");
                 browser.UntilUrl(server.Url("/a"));
                 browser.Click("btnForward");
@@ -135,8 +129,7 @@ namespace XenoniumBrowser.Tests
         {
             using (var browser = new Browser())
             {
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
+                browser.Visit(server.Url("/a"));
                 browser.Click("btnHome");
                 Browser.Until(() => browser.StartPage(browser.Tab).Visible && browser.UrlText == "" && browser.Caption == "New Tab", "the start page");
                 browser.Type(StartBox(browser), server.Url("/b"));
@@ -152,8 +145,7 @@ namespace XenoniumBrowser.Tests
             server.Add("/short", "Inc");
             using (var browser = new Browser())
             {
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
+                browser.Visit(server.Url("/a"));
                 browser.Click("btnNewTab");
                 Browser.Until(() => browser.Tabs.TabCount == 2 && browser.Caption == "New Tab");
                 browser.Menu("New Tab");
@@ -162,8 +154,7 @@ namespace XenoniumBrowser.Tests
                 browser.Menu("New Incognito Tab");
                 Browser.Until(() => browser.Tabs.TabCount == 4 && browser.Caption == "Incognito Tab");
                 Assert.Equal("XenoniumBrowser Incognito Tab", Browser.Run(() => browser.StartPage(browser.Tab).Controls.OfType<Label>().Single().Text));
-                browser.Go(server.Url("/short"));
-                browser.UntilUrl(server.Url("/short"));
+                browser.Visit(server.Url("/short"));
                 Assert.Equal("Inc (Incognito)", browser.Caption);
 
                 Browser.Run(() => browser.Tabs.SelectedIndex = 0);
@@ -208,8 +199,7 @@ namespace XenoniumBrowser.Tests
         {
             using (var browser = new Browser())
             {
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
+                browser.Visit(server.Url("/a"));
                 ListBox links = Browser.Run(() => browser.View.Controls.OfType<ListBox>().Single());
                 Browser.Run(() => links.SelectedIndex = 0);
                 Browser.Raise(links, "OnDoubleClick", EventArgs.Empty);
@@ -227,23 +217,20 @@ namespace XenoniumBrowser.Tests
             {
                 home = browser.Home;
                 bookmarks = Path.Combine(browser.Folder, "bookmarks.txt");
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
+                browser.Visit(server.Url("/a"));
                 browser.Menu("Bookmarks", "Add Current Page");
                 Assert.Contains("Bookmark added!", Browser.Answer("OK"));
                 browser.Menu("Bookmarks", "Add Current Page");
                 Assert.Contains("This page is already bookmarked!", Browser.Answer("OK"));
                 Assert.Equal(new[] { server.Url("/a") + "|A" }, File.ReadAllLines(bookmarks));
 
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/b"));
                 browser.Menu("Bookmarks", "A");
                 browser.UntilUrl(server.Url("/a"));
             }
             using (var browser = new Browser(home))
             {
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/b"));
                 browser.Menu("Bookmarks", "Manage Bookmarks");
                 Form manager = Browser.Dialog("Manage Bookmarks");
                 Browser.Run(() => manager.Controls.OfType<ListBox>().Single().SelectedIndex = 0);
@@ -270,15 +257,11 @@ namespace XenoniumBrowser.Tests
             using (var browser = new Browser())
             {
                 string history = Path.Combine(browser.Folder, "history.txt");
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
-                browser.Go(server.Url("/c"));
-                browser.UntilUrl(server.Url("/c"));
-                browser.Go("xenonium://cant_reach");
-                browser.UntilUrl("xenonium://cant_reach");
+                browser.Visit(server.Url("/a"));
+                browser.Visit(server.Url("/c"));
+                browser.Visit("xenonium://cant_reach");
                 browser.Menu("New Incognito Tab");
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/b"));
                 Assert.Equal(new[] { server.Url("/a") + "|A", server.Url("/c") + "|C" }, File.ReadAllLines(history).Select(l => l.Substring(20)));
 
                 Browser.Run(() => browser.Tabs.SelectedIndex = 0);
@@ -305,14 +288,11 @@ namespace XenoniumBrowser.Tests
             using (var browser = new Browser())
             {
                 incognitoFolder = browser.Field<string>("incognitoCachePath");
-                browser.Go(server.Url("/set"));
-                browser.UntilUrl(server.Url("/set"));
-                browser.Go(server.Url("/echo"));
-                browser.UntilUrl(server.Url("/echo"));
+                browser.Visit(server.Url("/set"));
+                browser.Visit(server.Url("/echo"));
                 Assert.Equal("Cookie", browser.Caption);
                 browser.Menu("New Incognito Tab");
-                browser.Go(server.Url("/echo"));
-                browser.UntilUrl(server.Url("/echo"));
+                browser.Visit(server.Url("/echo"));
                 // The suffix is added before the 15-character cut.
                 Assert.Equal("None (Incognito...", browser.Caption);
                 Assert.True(Directory.Exists(incognitoFolder));
@@ -399,17 +379,13 @@ namespace XenoniumBrowser.Tests
             {
                 home = browser.Home;
                 session = Path.Combine(browser.Folder, "session.txt");
-                browser.Go(server.Url("/a"));
-                browser.UntilUrl(server.Url("/a"));
+                browser.Visit(server.Url("/a"));
                 browser.Click("btnNewTab");
-                browser.Go(server.Url("/b"));
-                browser.UntilUrl(server.Url("/b"));
+                browser.Visit(server.Url("/b"));
                 browser.Menu("New Incognito Tab");
-                browser.Go(server.Url("/c"));
-                browser.UntilUrl(server.Url("/c"));
+                browser.Visit(server.Url("/c"));
                 browser.Menu("New Tab");
-                browser.Go("xenonium://cant_reach");
-                browser.UntilUrl("xenonium://cant_reach");
+                browser.Visit("xenonium://cant_reach");
                 browser.Menu("New Tab");
             }
             Assert.Equal(new[] { server.Url("/a"), server.Url("/b") }, File.ReadAllLines(session));
