@@ -25,11 +25,11 @@ namespace Microsoft.Web.WebView2.WinForms
         /// <summary>Null until EnsureCoreWebView2Async has run.</summary>
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (CoreWebView2 == null)
             {
-                CoreWebView2 = new CoreWebView2(environment ?? CoreWebView2Environment.CreateAsync().Result, SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
+                CoreWebView2 = new CoreWebView2(environment, SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
                 CoreWebView2.SourceChanged += (s, e) =>
                 {
                     text.Text = CoreWebView2.PageText;
