@@ -183,7 +183,7 @@ namespace Microsoft.Web.WebView2.Core
                     answer.Body = body.ToArray();
                 }
             }
-            catch (Exception e) { answer.Body = null; answer.Error = ErrorStatus(e); }
+            catch (Exception e) { answer.Error = ErrorStatus(e); }
             return answer;
         }
 
