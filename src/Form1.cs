@@ -905,8 +905,9 @@ namespace XenoniumBrowser
         }
 
         /// <summary>
-        /// Anything not listed falls through to cant_reach, the same page used for timeouts and DNS
-        /// failures.
+        /// A cancelled navigation (one that NavigationStarting redirects, or that a newer one
+        /// replaces) gets no page. Anything not listed falls through to cant_reach, the same page
+        /// used for timeouts and DNS failures.
         /// </summary>
         private string GetErrorPage(CoreWebView2WebErrorStatus errorStatus)
         {
@@ -923,6 +924,8 @@ namespace XenoniumBrowser
                 case CoreWebView2WebErrorStatus.ServerUnreachable:
                 case CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse:
                     return Path.Combine(pagesPath, "bad_gateway.html");
+                case CoreWebView2WebErrorStatus.OperationCanceled:
+                    return null;
                 default:
                     return Path.Combine(pagesPath, "cant_reach.html");
             }

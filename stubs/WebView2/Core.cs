@@ -16,7 +16,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2WebErrorStatus
     {
         Unknown, Timeout, ConnectionAborted, ConnectionReset, CannotConnect, HostNameNotResolved,
-        Disconnected, ServerUnreachable, ErrorHttpInvalidServerResponse
+        Disconnected, ServerUnreachable, ErrorHttpInvalidServerResponse, OperationCanceled
     }
 
     /// <summary>
@@ -137,16 +137,20 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>
         /// entry is the history index that the navigation moves to, or -1 for a new entry. The
-        /// fetch runs off the UI thread; only the newest navigation is finished on it.
+        /// fetch runs off the UI thread; only the newest navigation is finished on it. One that
+        /// NavigationStarting cancels, or that a newer one replaces, completes as cancelled.
         /// </summary>
         private void Start(string uri, int entry)
         {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            if (starting.Cancel) { Canceled(); return; }
             int id = ++latest;
-            Task.Run(() => Fetch(uri)).ContinueWith(t => ui.Post(_ => { if (id == latest) Finish(t.Result, entry); }, null));
+            Task.Run(() => Fetch(uri)).ContinueWith(t => ui.Post(_ => { if (id == latest) Finish(t.Result, entry); else Canceled(); }, null));
         }
+
+        private void Canceled() =>
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
 
         private Answer Fetch(string uri)
         {
