@@ -823,12 +823,13 @@ namespace XenoniumBrowser
                     };
 
                     // Pages never open their own windows. Each request becomes a new tab through
-                    // AddNewTab, and a request with an empty URI is dropped.
+                    // AddNewTab, incognito when the requesting tab is, and a request with an empty
+                    // URI is dropped.
                     webView.CoreWebView2.NewWindowRequested += (s, e) =>
                     {
                         e.Handled = true;
                         if (!string.IsNullOrEmpty(e.Uri))
-                            AddNewTab(e.Uri);
+                            AddNewTab(e.Uri, isIncognito.ContainsKey(tabPage) && isIncognito[tabPage]);
                     };
                     webView.CoreWebView2.DownloadStarting += (s, e) =>
                     {

@@ -199,12 +199,20 @@ namespace XenoniumBrowser.Tests
         {
             using (var browser = new Browser())
             {
-                browser.Visit(server.Url("/a"));
-                ListBox links = Browser.Run(() => browser.View.Controls.OfType<ListBox>().Single());
-                Browser.Run(() => links.SelectedIndex = 0);
-                Browser.Raise(links, "OnDoubleClick", EventArgs.Empty);
+                void FollowTheLink()
+                {
+                    browser.Visit(server.Url("/a"));
+                    ListBox links = Browser.Run(() => browser.View.Controls.OfType<ListBox>().Single());
+                    Browser.Run(() => links.SelectedIndex = 0);
+                    Browser.Raise(links, "OnDoubleClick", EventArgs.Empty);
+                }
+                FollowTheLink();
                 Browser.Until(() => browser.Tabs.TabCount == 2);
                 browser.UntilUrl(server.Url("/b"));
+                // A page of an incognito tab opens an incognito tab.
+                browser.Menu("New Incognito Tab");
+                FollowTheLink();
+                Browser.Until(() => browser.Tabs.TabCount == 4 && browser.Caption == "B (Incognito)", "an incognito tab for B");
             }
         }
 
