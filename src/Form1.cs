@@ -943,7 +943,8 @@ namespace XenoniumBrowser
 
         /// <summary>
         /// Besides storing the prefix, this rebuilds every tab's start page. The existing panel is
-        /// removed and a new one is put in the same dictionary slot.
+        /// removed and a new one, shown only where the old one was, is put in the same dictionary
+        /// slot; the loop runs over a copy, since that slot changes.
         /// </summary>
         private void SetSearchEngine(string url, ToolStripMenuItem clickedItem)
         {
@@ -952,12 +953,13 @@ namespace XenoniumBrowser
             clickedItem.Checked = true;
             SaveSettings();
 
-            foreach (var kvp in tabStartPages)
+            foreach (var kvp in tabStartPages.ToList())
             {
                 TabPage page = kvp.Key;
                 Panel oldStart = kvp.Value;
                 page.Controls.Remove(oldStart);
                 Panel newStart = CreateStartPage(page);
+                newStart.Visible = oldStart.Visible;
                 page.Controls.Add(newStart);
                 tabStartPages[page] = newStart;
                 if (tabWebViews.ContainsKey(page)) newStart.BringToFront();

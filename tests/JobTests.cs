@@ -354,8 +354,11 @@ namespace XenoniumBrowser.Tests
                 Assert.Equal(Color.FromArgb(45, 45, 45), Browser.Run(() => ((ToolStripProfessionalRenderer)menu.Renderer).ColorTable.ToolStripDropDownBackground));
                 browser.Menu("Settings", "Theme", "Light");
                 Browser.Until(() => browser.Form.BackColor == SystemColors.Control && menu.BackColor == SystemColors.ControlLight && browser.Tab.BackColor == SystemColors.Control, "the light theme");
-                browser.Menu("Settings", "Default Search Engine", "Google");
+                browser.Visit(server.Url("/b"));
+                // Clicked on the window's thread and waited for, so that a fault in the click fails the test.
+                Browser.Run(() => browser.Field<ToolStripMenuItem>("googleMenu").PerformClick());
                 Browser.Until(() => browser.Field<ToolStripMenuItem>("googleMenu").Checked && !browser.Field<ToolStripMenuItem>("duckMenu").Checked, "the Google tick");
+                Assert.False(Browser.Run(() => browser.StartPage(browser.Tab).Visible));
                 browser.Menu("Settings", "Show HTTP Security Warning");
                 Browser.Until(() => File.ReadAllText(Path.Combine(browser.Folder, "user_settings.jar")).Contains("ShowHttpWarning:False"));
             }
