@@ -637,10 +637,11 @@ namespace XenoniumBrowser
             }
             catch { }
 
-            // The incognito profile folder is deleted on exit. A failure, such as files the engine
-            // still holds, is ignored.
+            // The incognito profile folder is deleted on exit, after the web views are disposed so
+            // that the engine lets go of its files. A failure is ignored.
             if (Directory.Exists(incognitoCachePath))
             {
+                foreach (var webView in tabWebViews.Values) webView.Dispose();
                 try { Directory.Delete(incognitoCachePath, true); } catch { }
             }
         }
@@ -1072,14 +1073,15 @@ namespace XenoniumBrowser
                 if (closeButton.Contains(e.Location))
                 {
                     TabPage tab = tabControl.TabPages[i];
-                    // All per-tab dictionaries drop the tab before it leaves the control. Closing
-                    // the last tab immediately opens a fresh one, so there is always at least one
-                    // tab.
+                    // All per-tab dictionaries drop the tab before it leaves the control, and the
+                    // tab is then disposed with its WebView2. Closing the last tab immediately
+                    // opens a fresh one, so there is always at least one tab.
                     tabUrls.Remove(tab);
                     tabStartPages.Remove(tab);
                     tabWebViews.Remove(tab);
                     isIncognito.Remove(tab);
                     tabControl.TabPages.RemoveAt(i);
+                    tab.Dispose();
                     // Opening a fresh tab here means code that reads tabControl.SelectedTab after
                     // a close still finds a tab.
                     if (tabControl.TabPages.Count == 0) AddNewTab();

@@ -159,6 +159,7 @@ namespace XenoniumBrowser.Tests
 
                 Browser.Run(() => browser.Tabs.SelectedIndex = 0);
                 Assert.Equal(server.Url("/a"), browser.UrlText);
+                var firstView = browser.View;
                 for (int count = 4; count > 0; count--)
                 {
                     Rectangle tab = Browser.Run(() => browser.Tabs.GetTabRect(0));
@@ -166,6 +167,7 @@ namespace XenoniumBrowser.Tests
                 }
                 Assert.Equal(1, Browser.Run(() => browser.Tabs.TabCount));
                 Assert.Equal("New Tab", browser.Caption);
+                Assert.True(Browser.Run(() => firstView.IsDisposed));
             }
         }
 
