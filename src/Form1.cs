@@ -225,6 +225,7 @@ namespace XenoniumBrowser
             // constructor, so this theme, the ticks and the bookmark menu reflect the saved state.
             // Tabs are restored only after all the controls exist.
             if (currentTheme == "Dark") ApplyDarkTheme(); else ApplyLightTheme();
+            darkThemeMenu.Checked = currentTheme == "Dark"; lightThemeMenu.Checked = !darkThemeMenu.Checked;
             UpdateSearchEngineTicks();
             httpWarningMenu.Checked = showHttpWarning;
             RefreshBookmarksMenu();
@@ -864,6 +865,8 @@ namespace XenoniumBrowser
                 }
                 catch (Exception ex)
                 {
+                    // The half-made view is dropped, so the next navigation in this tab tries again.
+                    tabWebViews.Remove(tabPage); webView.Dispose();
                     MessageBox.Show($"WebView2 initialization error: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
@@ -1055,11 +1058,13 @@ namespace XenoniumBrowser
             var tabRect = tabControl.GetTabRect(e.Index);
             Color normalTabColor = currentTheme == "Dark" ? darkTab : lightTab;
             Color textColor = currentTheme == "Dark" ? Color.White : Color.Black;
-            e.Graphics.FillRectangle(new SolidBrush(e.Index == tabControl.SelectedIndex ? (currentTheme == "Dark" ? darkPanel : lightPanel) : normalTabColor), tabRect);
+            using (var brush = new SolidBrush(e.Index == tabControl.SelectedIndex ? (currentTheme == "Dark" ? darkPanel : lightPanel) : normalTabColor))
+                e.Graphics.FillRectangle(brush, tabRect);
             TextRenderer.DrawText(e.Graphics, tabControl.TabPages[e.Index].Text, e.Font, tabRect, textColor, TextFormatFlags.VerticalCenter);
             // The "×" uses a bold 10 pt font in the tab font's family, drawn as text at a fixed
             // offset rather than as a control.
-            e.Graphics.DrawString("×", new Font(e.Font.FontFamily, 10, FontStyle.Bold), Brushes.Red, tabRect.Right - 18, tabRect.Top + 3);
+            using (var closeFont = new Font(e.Font.FontFamily, 10, FontStyle.Bold))
+                e.Graphics.DrawString("×", closeFont, Brushes.Red, tabRect.Right - 18, tabRect.Top + 3);
         }
 
         private void TabControl_MouseDown(object sender, MouseEventArgs e)
