@@ -682,7 +682,7 @@ namespace XenoniumBrowser
                     e.SuppressKeyPress = true;
                     string query = searchBox.Text.Trim();
                     if (!string.IsNullOrEmpty(query))
-                        NavigateFromStartPage(tabPage, query);
+                        NavigateTab(tabPage, query);
                 }
             };
             // The logo and search box are re-centred on every resize. The logo sits 100 px above
@@ -715,11 +715,11 @@ namespace XenoniumBrowser
         }
 
         /// <summary>
-        /// Despite the name, this is the single navigation entry point for the URL bar, bookmarks,
+        /// The single navigation entry point for the start page box, the URL bar, bookmarks,
         /// history, restored sessions and new-window requests. The tab's WebView2 is created and
         /// wired only on its first navigation. Until then the tab shows just its start page.
         /// </summary>
-        private async void NavigateFromStartPage(TabPage tabPage, string query)
+        private async void NavigateTab(TabPage tabPage, string query)
         {
             if (tabStartPages.ContainsKey(tabPage))
                 tabStartPages[tabPage].Visible = false;
@@ -993,7 +993,7 @@ namespace XenoniumBrowser
                 BackColor = currentTheme == "Dark" ? darkBack : lightBack
             };
             // isIncognito must be set before CreateStartPage, which picks the title from it, and
-            // before NavigateFromStartPage runs. That method reads isIncognito[tabPage] with the
+            // before NavigateTab runs. That method reads isIncognito[tabPage] with the
             // indexer and would throw KeyNotFoundException for a tab that is missing from the
             // dictionary.
             isIncognito[page] = incognito;
@@ -1005,7 +1005,7 @@ namespace XenoniumBrowser
 
             if (!string.IsNullOrEmpty(url))
             {
-                NavigateFromStartPage(page, url);
+                NavigateTab(page, url);
             }
             else
             {
@@ -1194,7 +1194,7 @@ namespace XenoniumBrowser
                 e.SuppressKeyPress = true;
                 string query = urlBar.Text.Trim();
                 if (!string.IsNullOrEmpty(query) && tabControl.SelectedTab != null)
-                    NavigateFromStartPage(tabControl.SelectedTab, query);
+                    NavigateTab(tabControl.SelectedTab, query);
             }
         }
 
@@ -1231,7 +1231,7 @@ namespace XenoniumBrowser
             btnDelete.Click += (s, ev) => { if (listBox.SelectedIndex >= 0) { bookmarksList.RemoveAt(listBox.SelectedIndex); listBox.Items.RemoveAt(listBox.SelectedIndex); SaveBookmarks(); RefreshBookmarksMenu(); } };
             // The URL is the part before the first "|". It opens in the selected tab, not in a new
             // one.
-            btnOpen.Click += (s, ev) => { if (listBox.SelectedIndex >= 0) { string url = bookmarksList[listBox.SelectedIndex].Split('|')[0]; if (tabControl.SelectedTab != null) NavigateFromStartPage(tabControl.SelectedTab, url); bookmarkForm.Close(); } };
+            btnOpen.Click += (s, ev) => { if (listBox.SelectedIndex >= 0) { string url = bookmarksList[listBox.SelectedIndex].Split('|')[0]; if (tabControl.SelectedTab != null) NavigateTab(tabControl.SelectedTab, url); bookmarkForm.Close(); } };
             btnPanel.Controls.AddRange(new Control[] { btnDelete, btnOpen });
             bookmarkForm.Controls.Add(listBox); bookmarkForm.Controls.Add(btnPanel); bookmarkForm.ShowDialog();
         }
@@ -1249,7 +1249,7 @@ namespace XenoniumBrowser
                 // text is cut to 30 characters plus "...".
                 string[] parts = bm.Split('|'); string title = parts.Length > 1 ? parts[1] : parts[0]; string url = parts[0];
                 ToolStripMenuItem item = new ToolStripMenuItem("  " + (title.Length > 30 ? title.Substring(0, 30) + "..." : title));
-                item.Click += (s, e) => { if (tabControl.SelectedTab != null) NavigateFromStartPage(tabControl.SelectedTab, url); };
+                item.Click += (s, e) => { if (tabControl.SelectedTab != null) NavigateTab(tabControl.SelectedTab, url); };
                 bookmarksMenu.DropDownItems.Add(item);
             }
         }
@@ -1272,7 +1272,7 @@ namespace XenoniumBrowser
             // and a title containing "|" shows only its first segment.
             if (File.Exists(historyPath)) { foreach (string line in File.ReadAllLines(historyPath).Reverse().Take(100)) { string[] parts = line.Split('|'); if (parts.Length >= 3) { ListViewItem item = new ListViewItem(parts[0]); item.SubItems.Add(parts[2]); item.SubItems.Add(parts[1]); item.Tag = parts[1]; listView.Items.Add(item); } } }
             // The URL was stored in Tag because the columns show the title before the URL.
-            listView.DoubleClick += (s, ev) => { if (listView.SelectedItems.Count > 0 && tabControl.SelectedTab != null) { string url = listView.SelectedItems[0].Tag as string; NavigateFromStartPage(tabControl.SelectedTab, url); historyForm.Close(); } };
+            listView.DoubleClick += (s, ev) => { if (listView.SelectedItems.Count > 0 && tabControl.SelectedTab != null) { string url = listView.SelectedItems[0].Tag as string; NavigateTab(tabControl.SelectedTab, url); historyForm.Close(); } };
             historyForm.Controls.Add(listView); historyForm.ShowDialog();
         }
 
