@@ -83,7 +83,7 @@ namespace XenoniumBrowser
             normalCachePath = Path.Combine(basePath, "WebView2Cache");
             // A fresh GUID folder per process keeps each run's incognito profile apart from
             // earlier runs and from other open windows. OnFormClosing deletes this folder.
-            incognitoCachePath = Path.Combine(Path.GetTempPath(), "XenoniumIncognito_" + Guid.NewGuid().ToString());
+            incognitoCachePath = Path.Combine(Path.GetTempPath(), "XenoniumIncognito_" + Guid.NewGuid());
 
             if (!Directory.Exists(basePath)) Directory.CreateDirectory(basePath);
             if (!Directory.Exists(downloadsPath)) Directory.CreateDirectory(downloadsPath);
@@ -254,14 +254,13 @@ namespace XenoniumBrowser
         }
 
         /// <summary>
-        /// The settings button sits 50 px from the right edge, and the URL bar stretches up to 8 px
-        /// before it. For example, a 1200 px client width gives btnSettings.Left = 1150 and
-        /// urlBar.Width = 1150 - 285 - 8 = 857.
+        /// The settings button ends 10 px short of the right edge, so its left side is 50 px in, and
+        /// the URL bar stretches up to 8 px before it. For example, a 1200 px client width gives
+        /// btnSettings.Left = 1150 and urlBar.Width = 1150 - 285 - 8 = 857.
         /// </summary>
         private void UpdateUrlBarWidth()
         {
-            int margin = 40;
-            btnSettings.Left = this.ClientSize.Width - margin - 10;
+            btnSettings.Left = this.ClientSize.Width - btnSettings.Width - 10;
             urlBar.Width = btnSettings.Left - urlBar.Left - 8;
         }
 
@@ -1107,7 +1106,7 @@ namespace XenoniumBrowser
             contextMenu.BackColor = darkPanel;
             contextMenu.ForeColor = Color.White;
             contextMenu.Renderer = new ToolStripProfessionalRenderer(new DarkColorTable());
-            foreach (var item in contextMenu.Items.Cast<ToolStripItem>())
+            foreach (ToolStripItem item in contextMenu.Items)
                 if (item is ToolStripMenuItem menuItem)
                     SetMenuItemColors(menuItem, Color.White, darkPanel);
             btnBack.BackColor = btnForward.BackColor = btnRefresh.BackColor = btnHome.BackColor = btnNewTab.BackColor = btnDownloads.BackColor = btnSettings.BackColor = darkPanel;
@@ -1129,7 +1128,7 @@ namespace XenoniumBrowser
             contextMenu.BackColor = lightPanel;
             contextMenu.ForeColor = Color.Black;
             contextMenu.Renderer = new ToolStripProfessionalRenderer();
-            foreach (var item in contextMenu.Items.Cast<ToolStripItem>())
+            foreach (ToolStripItem item in contextMenu.Items)
                 if (item is ToolStripMenuItem menuItem)
                     SetMenuItemColors(menuItem, Color.Black, lightPanel);
             btnBack.BackColor = btnForward.BackColor = btnRefresh.BackColor = btnHome.BackColor = btnNewTab.BackColor = btnDownloads.BackColor = btnSettings.BackColor = lightPanel;
@@ -1302,7 +1301,7 @@ namespace XenoniumBrowser
         /// The settings file holds three "Key:value" lines. The key spellings must match the
         /// prefixes LoadSettings checks.
         /// </summary>
-        private void SaveSettings() { try { using (StreamWriter writer = new StreamWriter(settingsPath)) { writer.WriteLine("Theme:" + currentTheme); writer.WriteLine("DefaultS.Engine:" + currentSearchEngine); writer.WriteLine("ShowHttpWarning:" + showHttpWarning.ToString()); } } catch { } }
+        private void SaveSettings() { try { using (StreamWriter writer = new StreamWriter(settingsPath)) { writer.WriteLine("Theme:" + currentTheme); writer.WriteLine("DefaultS.Engine:" + currentSearchEngine); writer.WriteLine("ShowHttpWarning:" + showHttpWarning); } } catch { } }
         private void LoadSettings()
         {
             // Each Substring length equals its prefix length: "Theme:" is 6, and
