@@ -6,7 +6,7 @@ using Xunit;
 
 namespace XenoniumBrowser.Tests
 {
-    /// <summary>The rules that the jobs rest on, related cases grouped.</summary>
+    /// <summary>The rules behind the features: addresses, local hosts, settings and error pages.</summary>
     public class RuleTests
     {
         /// <summary>A per-user folder whose settings file holds the given lines.</summary>

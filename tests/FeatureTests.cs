@@ -9,12 +9,12 @@ using Xunit;
 
 namespace XenoniumBrowser.Tests
 {
-    /// <summary>One short test a job of shared/JOBS.md, through Form1 as the program joins it.</summary>
-    public class JobTests : IDisposable
+    /// <summary>One test a feature of the browser, driven through its own window against a local server.</summary>
+    public class FeatureTests : IDisposable
     {
         private readonly Server server = new Server();
 
-        public JobTests()
+        public FeatureTests()
         {
             server.Add("/a", "A", "<a href='/b' target='_blank'>B in a new window</a>");
             server.Add("/b", "B");
